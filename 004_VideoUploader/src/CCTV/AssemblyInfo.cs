@@ -1,0 +1,7 @@
+namespace CCTV
+{
+    internal static class AssemblyInfo
+    {
+        internal const string VERSION_STRING = "4.3.6.203";
+    }
+}
