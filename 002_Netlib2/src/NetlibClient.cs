@@ -167,6 +167,8 @@ namespace Netlib2
 
                 if (incomeTypeGuid.Equals(Guid.Empty))
                 {
+                    // Its own thread, not the pool's: a handler that sends holds its thread until the
+                    // receiver answers, and the pipe transport completes connections on the pool.
                     Task.Factory.StartNew(() =>
                     {
                         IFormatter formatter = new BinaryFormatter();
@@ -197,7 +199,7 @@ namespace Netlib2
 
                             handler.OnIncome(this, sourceEndPoint, obj);
                         }
-                    });
+                    }, TaskCreationOptions.LongRunning);
                 }
                 else
                 {
@@ -379,6 +381,7 @@ namespace Netlib2
                             {
                                 readyToSend = item;
                                 item.LastSendRetry = now;
+                                break;
                             }
                         }
 
@@ -429,6 +432,7 @@ namespace Netlib2
                             {
                                 readyToSend = item;
                                 item.LastSendRetry = now;
+                                break;
                             }
                         }
 
