@@ -35,10 +35,15 @@ namespace LoggerLib
         private readonly object _lock = new object();
 
         /// <summary>
-        /// Value is (time of last ping sent, or of first contact; process id). The id stays 0 until
+        /// Value is (time of the last pong, or of first contact; process id). The id stays 0 until
         /// the first pong, and only pongs set it.
         /// </summary>
         private readonly Dictionary<string, Tuple<DateTime, int>> _knownClients = new Dictionary<string, Tuple<DateTime, int>>();
+
+        /// <summary>
+        /// Time of the last ping sent to each known client.
+        /// </summary>
+        private readonly Dictionary<string, DateTime> _lastPings = new Dictionary<string, DateTime>();
 
         public LogListener(string listenEndPoint)
         {
@@ -127,13 +132,8 @@ namespace LoggerLib
                     {
                         if (_knownClients.ContainsKey(sourceEndPoint))
                         {
-                            // Only the first pong is stored, and it refreshes the timestamp too;
-                            // later pongs change nothing, so liveness rests on the time of the
-                            // last ping sent.
-                            if (_knownClients[sourceEndPoint].Item2 == 0)
-                            {
-                                _knownClients[sourceEndPoint] = new Tuple<DateTime, int>(DateTime.Now, processId);
-                            }
+                            // Every pong refreshes the time the client was last seen alive.
+                            _knownClients[sourceEndPoint] = new Tuple<DateTime, int>(DateTime.Now, processId);
                         }
                     }
                     else if (logMessage.Message == "quit")
@@ -141,6 +141,7 @@ namespace LoggerLib
                         // Removing the client here stops it being reported as hung or crashed once
                         // it says it quit.
                         _knownClients.Remove(sourceEndPoint);
+                        _lastPings.Remove(sourceEndPoint);
                         $"Process {processId} was shutted down ........................"._LogRaw();
                         OnModuleQuit?.Invoke(processId);
                     }
@@ -179,12 +180,12 @@ namespace LoggerLib
 
                 lock (_lock)
                 {
-                    // At most one client is pinged per pass, and its time is reset before sending,
-                    // so each client is pinged about once every 1000 ms.
-                    foreach (var knownClient in _knownClients.Where(knownClient => DateTime.Now - knownClient.Value.Item1 >= TimeSpan.FromMilliseconds(PingEveryMs)))
+                    // At most one client is pinged per pass, and its ping time is set before
+                    // sending, so each client is pinged about once every 1000 ms.
+                    foreach (var knownClient in _knownClients.Where(knownClient => !_lastPings.TryGetValue(knownClient.Key, out var lastPing) || DateTime.Now - lastPing >= TimeSpan.FromMilliseconds(PingEveryMs)))
                     {
                         needPingToClient = knownClient.Key;
-                        _knownClients[needPingToClient] = new Tuple<DateTime, int>(DateTime.Now, _knownClients[needPingToClient].Item2);
+                        _lastPings[needPingToClient] = DateTime.Now;
                         isNeedPing = true;
                         break;
                     }
@@ -205,8 +206,7 @@ namespace LoggerLib
                         var existingClient = pair.Key;
                         var processId = pair.Value.Item2;
 
-                        // A client is dropped once 5000 ms pass since its stored time. With pings
-                        // resetting that time every second, this needs pings to stall.
+                        // A client is dropped once 5000 ms pass without a pong.
                         if (DateTime.Now - lastSeen <= TimeSpan.FromMilliseconds(InstanceDeadAfterMs))
                         {
                             continue;
@@ -243,6 +243,7 @@ namespace LoggerLib
                     foreach (var keyToRemove in toRemove)
                     {
                         _knownClients.Remove(keyToRemove);
+                        _lastPings.Remove(keyToRemove);
                     }
                 }
                 
