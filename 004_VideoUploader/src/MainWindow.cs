@@ -34,6 +34,7 @@ namespace VideoUploader
             InitializeComponent();
             _taskWorker.OnFinishProcessing = OnFinishProcessing;
             _taskWorker.ExLog = Log;
+            ConsoleInstance.ClickHandler += ConsoleControl_OnClickHandler;
             _folderStateUpdateTimer = new DispatcherTimer(UpdateFolderTimeout, DispatcherPriority.Normal, UpdateFolderTimerElapsed, Dispatcher.CurrentDispatcher)
             {
                 IsEnabled = false
@@ -319,6 +320,7 @@ namespace VideoUploader
                 .ToArray();
 
             _taskWorker.PrepareUploadTasks(folders, siteName, TextBoxLogin.Text, TextBoxPassword.Text, GetExamType());
+            _taskWorker.RemoveFiles = CheckRemoveFiles.IsChecked == true;
 
             // Запрашиваем количество уложенных в задачу файлов
             _filesToUpload = _taskWorker.GetTaskFiles();

@@ -33,6 +33,11 @@ namespace VideoUploader
         public delegate void ExternalLog(string s);
         public ExternalLog ExLog = null;
 
+        /// <summary>
+        /// "Удалять файлы после загрузки": the files of a folder that ends Done are deleted.
+        /// </summary>
+        public bool RemoveFiles;
+
         private string user, password, url_init, url_complete, url_checksum, url_upload;
 
         /// <summary>
@@ -111,6 +116,12 @@ namespace VideoUploader
             List<string> keysToProcess = new List<string>(folders.Keys);
             foreach( var folderPath in keysToProcess )
             {
+                // Stop ends the pass after the current request, without OnFinishProcessing.
+                if (IsTerminated)
+                {
+                    return;
+                }
+
                 if(!folders.ContainsKey( folderPath ) )
                 {
                     continue;
@@ -137,6 +148,11 @@ namespace VideoUploader
                         // Files already marked true are skipped without a checksum request.
                         foreach (var fileName in keys)
                         {
+                            if (IsTerminated)
+                            {
+                                return;
+                            }
+
                             // Starts as true so that a file no longer in the dictionary is treated
                             // as done and not re-checked.
                             bool uploaded = true;
@@ -200,6 +216,13 @@ namespace VideoUploader
                         else
                         {
                             SetTaskStatus(folderPath, ActionTypes.Done);
+                            if (RemoveFiles)
+                            {
+                                foreach (var fileName in keys)
+                                {
+                                    File.Delete(fileName);
+                                }
+                            }
                         }
                     }
                 }

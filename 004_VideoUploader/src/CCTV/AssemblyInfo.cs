@@ -1,3 +1,7 @@
+using System.Reflection;
+
+[assembly: AssemblyVersion(CCTV.AssemblyInfo.VERSION_STRING)]
+
 namespace CCTV
 {
     internal static class AssemblyInfo
