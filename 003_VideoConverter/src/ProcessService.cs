@@ -42,6 +42,10 @@ namespace VideoConverter
 					return null;
 				}
 
+				// The handlers are attached before reading starts, so no early line is lost.
+				process.OutputDataReceived += (sender, args) => dataReceivedAction?.Invoke(args.Data, false);
+				process.ErrorDataReceived += (sender, args) => dataReceivedAction?.Invoke(args.Data, true);
+
 				process.BeginOutputReadLine();
 				process.BeginErrorReadLine();
 
@@ -49,14 +53,13 @@ namespace VideoConverter
 				// only on cancellation.
 				process.EnableRaisingEvents = true;
 
-				process.OutputDataReceived += (sender, args) => dataReceivedAction?.Invoke(args.Data, false);
-				process.ErrorDataReceived += (sender, args) => dataReceivedAction?.Invoke(args.Data, true);
-
 				await FromEvent(
 					handler => { process.Exited += handler; },
 					handler => process.Exited -= handler,
 					cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 
+				// Exited can come before the last output lines; this waits for them.
+				process.WaitForExit();
 				var returnCode = process.ExitCode;
 				return returnCode;
 			}
