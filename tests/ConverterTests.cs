@@ -41,7 +41,19 @@ namespace VideoToolset.Tests
 
             Assert.Null(await run);
             Assert.Contains("Отмена выполнения процесса", lines);
-            Assert.Throws<ArgumentException>(() => Process.GetProcessById(int.Parse(pid)));
+            Assert.True(SpinWait.SpinUntil(() => Ended(int.Parse(pid)), 5000), "the program still runs");
+        }
+
+        private static bool Ended(int processId)
+        {
+            try
+            {
+                return Process.GetProcessById(processId).HasExited;
+            }
+            catch (ArgumentException)
+            {
+                return true;
+            }
         }
 
         [Fact]

@@ -123,19 +123,15 @@ namespace VideoToolset.Tests
             Assert.Throws<NetlibException>(() => _a.SendTo("test-nobody-" + Guid.NewGuid().ToString("N"), new TextMessage()));
         }
 
-        [Fact]
-        public void ObjectWithoutHandlerIsLoggedAndDropped()
+        private static void AssertNetlibLogs(string text, Action action)
         {
             var lines = new BlockingCollection<string>();
             NetlibLogwrapper.DelegateOnLogLine log = (s, p) => lines.Add(string.Format(s, p));
             NetlibLogwrapper.Instance().OnLogLine += log;
             try
             {
-                _b.RemoveHandler(typeof(TextMessage));
-                _a.SendTo(_b.LocalEndPoint, new TextMessage());
-
-                Assert.True(lines.TryTake(out var line, 5000));
-                Assert.Contains("Handler for textmessage was not found", line);
+                action();
+                Assert.Contains(lines.GetConsumingEnumerable(new CancellationTokenSource(5000).Token), line => line.Contains(text));
             }
             finally
             {
@@ -144,16 +140,22 @@ namespace VideoToolset.Tests
         }
 
         [Fact]
+        public void ObjectWithoutHandlerIsLoggedAndDropped()
+        {
+            _b.RemoveHandler(typeof(TextMessage));
+
+            AssertNetlibLogs("Handler for textmessage was not found", () => _a.SendTo(_b.LocalEndPoint, new TextMessage()));
+        }
+
+        [Fact]
         public void BadPacketIsRefusedAndTheEndpointGoesOnListening()
         {
-            var lines = new BlockingCollection<string>();
-            NetlibLogwrapper.DelegateOnLogLine log = (s, p) => lines.Add(string.Format(s, p));
-            NetlibLogwrapper.Instance().OnLogLine += log;
-            try
+            // The declared length (100) is not the length of what follows the Guid.
+            var packet = new byte[24];
+            BitConverter.GetBytes(100u).CopyTo(packet, 0);
+
+            AssertNetlibLogs("packet length not equal to its content length", () =>
             {
-                // The declared length (100) is not the length of what follows the Guid.
-                var packet = new byte[24];
-                BitConverter.GetBytes(100u).CopyTo(packet, 0);
                 using (var pipe = new NamedPipeClientStream(".", _b.LocalEndPoint, PipeDirection.InOut))
                 {
                     pipe.Connect(1000);
@@ -164,16 +166,10 @@ namespace VideoToolset.Tests
                     writer.Flush();
                     Assert.Equal(1, pipe.ReadByte());
                 }
+            });
 
-                Assert.Contains(lines.GetConsumingEnumerable(new CancellationTokenSource(5000).Token),
-                    line => line.Contains("packet length not equal to its content length"));
-                _a.SendTo(_b.LocalEndPoint, new TextMessage { Text = "after" });
-                Assert.Equal("after", ((TextMessage)_collector.Next().Item2).Text);
-            }
-            finally
-            {
-                NetlibLogwrapper.Instance().OnLogLine -= log;
-            }
+            _a.SendTo(_b.LocalEndPoint, new TextMessage { Text = "after" });
+            Assert.Equal("after", ((TextMessage)_collector.Next().Item2).Text);
         }
 
         [Fact]

@@ -33,30 +33,32 @@ namespace Netlib2.WM_COPYDATA
 
         public void SetLocalEndPoint(String endPoint)
         {
+            String stopped;
             lock (_lock)
             {
-                StopListening();
+                stopped = _localEndPoint;
                 _localEndPoint = endPoint;
-                Int32 generation = _generation;
+                Int32 generation = ++_generation;
                 new Thread(() => Listen(endPoint, generation)) { IsBackground = true }.Start();
             }
+
+            Wake(stopped);
         }
 
         /// <summary>
-        /// Called under _lock. The listener waits for a sender without a timeout, so a connection
-        /// of its own wakes it to see that it is stopped.
+        /// A listener waits for a sender without a timeout, so a connection of its own wakes it to
+        /// see that it is stopped.
         /// </summary>
-        private void StopListening()
+        private static void Wake(String endPoint)
         {
-            _generation++;
-            if (_localEndPoint == null)
+            if (endPoint == null)
             {
                 return;
             }
 
             NetlibException.ExecuteNoException(() =>
             {
-                using (NamedPipeClientStream wake = new NamedPipeClientStream(".", _localEndPoint, PipeDirection.InOut))
+                using (NamedPipeClientStream wake = new NamedPipeClientStream(".", endPoint, PipeDirection.InOut))
                 {
                     wake.Connect(ConnectTimeoutMs);
                 }
@@ -156,14 +158,19 @@ namespace Netlib2.WM_COPYDATA
 
         public void Close()
         {
+            String stopped;
             lock (_lock)
             {
-                StopListening();
+                stopped = _localEndPoint;
+                _generation++;
             }
+
+            Wake(stopped);
         }
 
         public void Dispose()
         {
+            // Close has released the endpoint; nothing else is held.
         }
     }
 }
