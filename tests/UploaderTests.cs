@@ -22,6 +22,7 @@ namespace VideoToolset.Tests
         private readonly int _port = FreePort();
         private readonly UploadService.UploadService _service;
         private readonly ConcurrentQueue<string> _log = new ConcurrentQueue<string>();
+        private readonly TaskWorker _worker = new TaskWorker();
 
         public UploaderTests()
         {
@@ -65,13 +66,17 @@ namespace VideoToolset.Tests
 
         private ActionTypes Upload(string password, bool removeFiles, out string message)
         {
+            // One worker for every run, as MainWindow has.
             var finished = new ManualResetEventSlim();
-            var worker = new TaskWorker { OnFinishProcessing = finished.Set, ExLog = _log.Enqueue, RemoveFiles = removeFiles };
-            worker.PrepareUploadTasks(UploadTaskBuilder.EnumerateDirectories(_root), $"http://127.0.0.1:{_port}", Login, password, UploadTaskBuilder.ExamType.Gia11);
-            worker.Start();
+            _worker.OnFinishProcessing = finished.Set;
+            _worker.ExLog = _log.Enqueue;
+            _worker.RemoveFiles = removeFiles;
+            _worker.PrepareUploadTasks(UploadTaskBuilder.EnumerateDirectories(_root), $"http://127.0.0.1:{_port}", Login, password, UploadTaskBuilder.ExamType.Gia11);
+            _worker.Start();
 
             Assert.True(finished.Wait(60000), "the upload did not finish");
-            return worker.GetTaskStatus(_folder, out message);
+            _worker.Stop();
+            return _worker.GetTaskStatus(_folder, out message);
         }
 
         [Fact]
