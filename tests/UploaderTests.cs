@@ -118,6 +118,20 @@ namespace VideoToolset.Tests
         }
 
         [Fact]
+        public void StopEndsTheUploadWithoutFinishing()
+        {
+            var finished = new ManualResetEventSlim();
+            _worker.OnFinishProcessing = finished.Set;
+            _worker.PrepareUploadTasks(UploadTaskBuilder.EnumerateDirectories(_root), $"http://127.0.0.1:{_port}", Login, Password, UploadTaskBuilder.ExamType.Gia11);
+
+            _worker.Start();
+            _worker.Stop();
+
+            Assert.False(finished.Wait(500));
+            Assert.True(_service.Received.Count <= 1);
+        }
+
+        [Fact]
         public void EnumerateDirectoriesTakesOnlyWellNamedFoldersWithSegments()
         {
             MakeFolder("P05-K1234-A0012-H03", "2024-11-01-10-00-UTC-05", 1);
