@@ -132,7 +132,12 @@ namespace UploadService
 
                 case "checksum":
                 case "upload":
-                    if (path.Length != 3 || !_tokens.ContainsKey(request.QueryString["token"] ?? ""))
+                    if (path.Length != 3)
+                    {
+                        return 404;
+                    }
+
+                    if (!_tokens.ContainsKey(request.QueryString["token"] ?? ""))
                     {
                         answer = new JObject { ["error"] = "Неверный токен" }.ToString();
                         return 403;
