@@ -65,7 +65,7 @@ namespace VideoConverter
                 }
 
                 var currentProcess = Process.GetCurrentProcess();
-                var otherProcess = runningProcesses.FirstOrDefault(process => process != currentProcess);
+                var otherProcess = runningProcesses.FirstOrDefault(process => process.Id != currentProcess.Id);
 
                 if (otherProcess == null)
                 {

@@ -336,6 +336,13 @@ namespace VideoConverter
 					SaveSettings();
 					GenerateTranscodeScripts();
 				}
+				else if (Directory.Exists(FolderSelectCombo.Text))
+				{
+					// A resumed run fills the "-Converting" folders that the first run made under
+					// the target folder, so they are renamed at its end.
+					_directoryToRename.AddRange(Directory.GetDirectories(FolderSelectCombo.Text, "*-Converting",
+						new EnumerationOptions { RecurseSubdirectories = true, MaxRecursionDepth = 1 }));
+				}
 
 				await RunAsync(ConvertUsingScriptsAsync);
 			}
@@ -364,10 +371,10 @@ namespace VideoConverter
 			for (var i = 0; i < items.Count; i++)
 			{
 				var currentObj = items[i];
-				// Spaces become '-', for example "P07 K0012 A0003 H01" becomes
-				// "P07-K0012-A0003-H01". The Replace that follows collapses the doubled backslash
-				// when the chosen folder already ends with one.
-				var directory = (FolderSelectCombo.Text + "\\" + GetLocationOverlayText(currentObj.Config)).Replace(' ', '-');
+				// Spaces in the location text become '-', for example "P07 K0012 A0003 H01" becomes
+				// "P07-K0012-A0003-H01"; the chosen folder keeps its own. The Replace that follows
+				// collapses the doubled backslash when the chosen folder already ends with one.
+				var directory = FolderSelectCombo.Text + "\\" + GetLocationOverlayText(currentObj.Config).Replace(' ', '-');
 				directory = directory.Replace(@"\\", @"\");
 				if (!Directory.Exists(directory))
 				{
@@ -468,8 +475,9 @@ namespace VideoConverter
 				{
 					// Long-running steps weigh 90% and the others 10%. For example, 3 of 4 long
 					// steps and 1 of 2 others done gives 0.9·0.75 + 0.1·0.5 = 0.725.
-					var longRunningTasksProgress = (double)processedLongRunningTasksCount / totalLongRunningTasksCount;
-					var spifTasksProgress = (double)processedSpifTasksCount / totalSpifTasksCount;
+					// A kind with no tasks left (a resumed run) counts as done.
+					var longRunningTasksProgress = totalLongRunningTasksCount == 0 ? 1 : (double)processedLongRunningTasksCount / totalLongRunningTasksCount;
+					var spifTasksProgress = totalSpifTasksCount == 0 ? 1 : (double)processedSpifTasksCount / totalSpifTasksCount;
 					ConversionProgressBar.Value
 						= longRunningTaskWeight * longRunningTasksProgress +
 							(1 - longRunningTaskWeight) * spifTasksProgress;

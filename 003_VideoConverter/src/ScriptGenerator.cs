@@ -149,6 +149,7 @@ namespace VideoConverter
 					wallTimeSec += partDuration;
 					beginOfCurrentFrag += partDuration;
 				}
+				restPartDuration = inputFileDuration - beginOfCurrentFrag;
 
 				// Reset before the tail, so the last file leaves no carry-over.
 				partialPartDuration = 0;
