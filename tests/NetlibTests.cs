@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Threading;
 using Netlib2;
 using Netlib2.Interfaces;
@@ -19,6 +20,18 @@ namespace VideoToolset.Tests
 
         public void Dispose()
         {
+        }
+    }
+
+    [Serializable]
+    public class UnexpectedMessage
+    {
+        public static bool Made;
+
+        [OnDeserialized]
+        private void OnDeserialized(StreamingContext context)
+        {
+            Made = true;
         }
     }
 
@@ -148,6 +161,13 @@ namespace VideoToolset.Tests
         }
 
         [Fact]
+        public void ObjectOfATypeNoHandlerWasAddedForIsRefusedUnmade()
+        {
+            AssertNetlibLogs("UnexpectedMessage' is not expected", () => _a.SendTo(_b.LocalEndPoint, new UnexpectedMessage()));
+            Assert.False(UnexpectedMessage.Made);
+        }
+
+        [Fact]
         public void BadPacketIsRefusedAndTheEndpointGoesOnListening()
         {
             // The declared length (100) is not the length of what follows the Guid.
@@ -194,6 +214,35 @@ namespace VideoToolset.Tests
                 // The first exchange warms up the transport; the second is measured evenly.
                 Assert.True(syncs.Wait(10000));
                 Assert.InRange(slaveClock.SyncTimestamp - masterClock.SyncTimestamp, -50000, 50000);
+            }
+        }
+    }
+
+    [CollectionDefinition("Local time zone", DisableParallelization = true)]
+    public class LocalTimeZoneCollection
+    {
+    }
+
+    [Collection("Local time zone")]
+    public class MasterTimeZoneTests
+    {
+        [Fact]
+        public void UnixTimeOfALocalSummerDateIsItsUtcTime()
+        {
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                // 12:00 in Berlin on 1 July 2026 is 10:00 UTC; in 1970 Berlin was an hour ahead, not two.
+                var summerNoon = new DateTime(2026, 7, 1, 12, 0, 0, DateTimeKind.Local);
+                Assert.Equal(1782900000, NetlibMasterTime.DateTimeToTimestamp(summerNoon));
+                Assert.Equal(summerNoon, NetlibMasterTime.TimestampToDateTime(1782900000));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
             }
         }
     }

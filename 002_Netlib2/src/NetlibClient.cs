@@ -56,6 +56,7 @@ namespace Netlib2
         private readonly INetlibLowLevelClient _client = new NetlibCopydataClient();
         private readonly String _clientName;
         private readonly Dictionary<String, INetlibHandler> _handlers = new Dictionary<String, INetlibHandler>();
+        private readonly NetlibTypeBinder _binder = new NetlibTypeBinder();
 
         public String LocalEndPoint
         {
@@ -136,6 +137,7 @@ namespace Netlib2
                 }
 
                 _handlers.Add(tName, handler);
+                _binder.Allow(type);
             }
         }
 
@@ -171,7 +173,7 @@ namespace Netlib2
                     // receiver answers, and the pipe transport completes connections on the pool.
                     Task.Factory.StartNew(() =>
                     {
-                        IFormatter formatter = new BinaryFormatter();
+                        IFormatter formatter = new BinaryFormatter { Binder = _binder };
                         using (MemoryStream ms = new MemoryStream(serialData))
                         {
                             Object obj = formatter.Deserialize(ms);
@@ -183,7 +185,13 @@ namespace Netlib2
                                 WriteInfoLog("Type: " + tName);
                             }
 
-                            if (!_handlers.ContainsKey(tName))
+                            INetlibHandler handler;
+                            lock (_handlers)
+                            {
+                                _handlers.TryGetValue(tName, out handler);
+                            }
+
+                            if (handler == null)
                             {
                                 NetlibLogwrapper.Log(
                                     "NetlibClient.OnDataIncome: Warning! Handler for {0} was not found! (Port: {1})",
@@ -191,15 +199,11 @@ namespace Netlib2
                                 return;
                             }
 
-                            INetlibHandler handler;
-                            lock (_handlers)
-                            {
-                                handler = _handlers[tName];
-                            }
-
                             handler.OnIncome(this, sourceEndPoint, obj);
                         }
-                    }, TaskCreationOptions.LongRunning);
+                    }, TaskCreationOptions.LongRunning).ContinueWith(task => NetlibLogwrapper.Log(
+                        "NetlibClient.OnDataIncome exception: {0} (port {1})\n{2}", task.Exception.InnerException.Message,
+                        _client.RemoteEndPoint, task.Exception.InnerException.StackTrace), TaskContinuationOptions.OnlyOnFaulted);
                 }
                 else
                 {
@@ -253,7 +257,7 @@ namespace Netlib2
                 WriteInfoLog("Guid = " + guid);
             }
 
-            LastSentPacketSize = data.Length;
+            LastSentPacketSize = length == 0 ? data.Length : length;
 
             if (targetEndPoint == "")
             {
@@ -337,6 +341,10 @@ namespace Netlib2
             foreach (AsyncSendQueueItem item in bad)
             {
                 _asyncSendQueue.Remove(item);
+                if (!item.DisableDispose)
+                {
+                    item.QueuedObject.Dispose();
+                }
             }
 
 
@@ -464,8 +472,9 @@ namespace Netlib2
                 {
                     throw;
                 }
-                catch
+                catch (Exception e)
                 {
+                    NetlibLogwrapper.Log("NetlibClient async send exception: {0}", e.Message);
                     Thread.Sleep(AsyncSendExceptionTickMs);
                 }
             }

@@ -75,7 +75,7 @@ namespace Netlib2.Timestamps
         {
             Thread.CurrentThread.Priority = ThreadPriority.AboveNormal;
 
-            Int32 lastSyncingMs = (Int32)(new Random().NextDouble() * FirstSyncPeriodMs);
+            Int32 lastSyncingMs = ResyncPeriodMs - (Int32)(new Random().NextDouble() * FirstSyncPeriodMs);
 
             while (!IsTerminated)
             {
