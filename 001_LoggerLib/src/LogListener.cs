@@ -79,28 +79,25 @@ namespace LoggerLib
         
         public void SendProcessShutdownMessage(int processId)
         {
-            // One send failure ends the whole loop, so the processes after it get no shutdown
-            // message.
-            NetlibException.ExecuteNoException(() =>
+            // Each send is tried on its own, so one failure does not keep the shutdown message from
+            // the other endpoints of that process.
+            lock (_lock)
             {
-                lock (_lock)
+                foreach (var keyValue in _knownClients)
                 {
-                    foreach (var keyValue in _knownClients)
+                    if (keyValue.Value.Item2 != processId)
                     {
-                        if (keyValue.Value.Item2 != processId)
-                        {
-                            continue;
-                        }
-                        
-                        var logMessage = new LogPing
-                        {
-                            Message = "shutdown"
-                        };
-                            
-                        _listener.SendTo(keyValue.Key, logMessage);
+                        continue;
                     }
+                    
+                    var logMessage = new LogPing
+                    {
+                        Message = "shutdown"
+                    };
+                        
+                    NetlibException.ExecuteNoException(() => _listener.SendTo(keyValue.Key, logMessage));
                 }
-            });
+            }
         }
 
         public void OnIncome(NetlibClient sender, string sourceEndPoint, object logObject)

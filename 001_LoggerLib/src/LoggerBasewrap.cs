@@ -26,16 +26,16 @@ namespace LoggerLib
                     {
                         var newInstance = new LoggerBasewrap();
                         var newWriter = new LoggerWriter();
-                        // Both objects are fully constructed before either static is published, so
-                        // a thread passing the unlocked check never sees a half-built instance.
+                        // The writer is subscribed only once, at creation; every Log call reaches
+                        // the file through this handler.
+                        newInstance.OnLogLine += newWriter.Push;
+                        // Both objects are fully constructed and joined before either static is
+                        // published, so a thread passing the unlocked check never sees a
+                        // half-built instance or one whose lines go nowhere.
                         Thread.MemoryBarrier();
 
                         _instance = newInstance;
                         _writer = newWriter;
-
-                        // The writer is subscribed only once, at creation; every Log call reaches
-                        // the file through this handler.
-                        _instance.OnLogLine += _writer.Push;
                     }
                 }
             }

@@ -34,27 +34,30 @@ namespace LoggerLib
         }
 
         /// <summary>
-        /// Push takes no lock, so the repeat state can race when several threads log at once.
+        /// Push holds the lock, so the repeat state stays whole when several threads log at once.
         /// </summary>
         public void Push(string message)
         {
-            // A repeat of the last message only bumps a counter. The count is written out, as "(3)
-            // - msg", when a different message arrives; trailing repeats are never written.
-            if (message == _previousMessage)
+            lock (_lock)
             {
-                _previousMessageCount++;
-                return;
-            }
+                // A repeat of the last message only bumps a counter. The count is written out, as
+                // "(3) - msg", when a different message arrives; trailing repeats are never written.
+                if (message == _previousMessage)
+                {
+                    _previousMessageCount++;
+                    return;
+                }
 
-            if (_previousMessageCount > 0)
-            {
-                PushLow($"({_previousMessageCount}) - {_previousMessage}");
-            }
-            
-            PushLow(message);
+                if (_previousMessageCount > 0)
+                {
+                    PushLow($"({_previousMessageCount}) - {_previousMessage}");
+                }
+                
+                PushLow(message);
 
-            _previousMessage = message;
-            _previousMessageCount = 0;
+                _previousMessage = message;
+                _previousMessageCount = 0;
+            }
         }
 
         private void PushLow(string message)
