@@ -166,6 +166,9 @@ namespace VideoConverter
 			foreach (var o in FragmentsList.SelectedItems.Cast<PreviewItem>().ToArray())
 			{
 				FragmentsList.Items.Remove(o);
+				o.ArrowClicked -= PreviewItemOnArrowClicked;
+				o.WantExit -= PreviewItemWantExit;
+				o.OnContextMenu -= PreviewItemContextMenu;
 				h.Add(o);
 				// h.Add has already stamped the item. The h.UpdateTitle below restamps it when the
 				// target has a valid date and time.
@@ -190,6 +193,9 @@ namespace VideoConverter
 				if (item == _item)
 				{
 					FragmentsList.Items.Remove(item);
+					item.ArrowClicked -= PreviewItemOnArrowClicked;
+					item.WantExit -= PreviewItemWantExit;
+					item.OnContextMenu -= PreviewItemContextMenu;
 					h.Add(item);
 					item.FragmentPosition = null;
 				}

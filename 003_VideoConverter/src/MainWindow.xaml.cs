@@ -189,7 +189,7 @@ namespace VideoConverter
 
 		protected override void OnClosing(CancelEventArgs e)
 		{
-			_buttonRefreshTimer.Stop();
+			_buttonRefreshTimer?.Stop();
 			LoggerCorewrap.Dispose();
 			ConfigCorewrap.Dispose();
 			base.OnClosing(e);
@@ -825,9 +825,9 @@ namespace VideoConverter
 			}
 
 			// Files still in the default header neither count toward the total nor block the
-			// start. Every other header must have its previews, a region must be chosen and the
-			// target folder must exist.
-			if (count > 0 & allPreviewsDone && RegionCombo.SelectedIndex >= 0
+			// start. Every other header must have its previews, a region and a time zone must be
+			// chosen and the target folder must exist.
+			if (count > 0 & allPreviewsDone && RegionCombo.SelectedIndex >= 0 && TimeZoneBox.SelectedItem != null
 																			&& Directory.Exists(FolderSelectCombo.Text))
 			{
 				_minPlayButtonOpacity = 0.5;

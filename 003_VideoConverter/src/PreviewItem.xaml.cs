@@ -118,9 +118,8 @@ namespace VideoConverter
     private void RegeneratePreviewTask()
     {
       RegenerateFileInfoTask();
-      // Path.GetTempFileName creates an empty file in the temp folder; only its name is reused
-      // here, under App.PreviewPath.
-      PreviewFileName = Path.Combine(App.PreviewPath, Path.GetFileName(Path.GetTempFileName()) + ".jpg");
+      // A random name, made without creating any file, under App.PreviewPath.
+      PreviewFileName = Path.Combine(App.PreviewPath, Path.GetRandomFileName() + ".jpg");
       // Seek point is half the duration, capped at 5 s; e.g. a 7.9 s clip gives 3 and a 60 s clip
       // gives 5. A clip under 2 s seeks to 0.
       int num = (int)(FileDuration.TotalSeconds / 2.0);
@@ -129,13 +128,19 @@ namespace VideoConverter
         num = 5;
       }
       string arguments = $"-y  -i \"{this.fullPathName}\" -f mjpeg -vframes 1 -ss {num} \"{PreviewFileName}\"";
-      // Waits at most 10 s; on timeout the jpeg may not exist, and then the thumbnail and duration
-      // text stay unchanged.
-      Process.Start(new ProcessStartInfo(App.FFmpegOrigPathName, arguments)
+      // Waits at most 10 s; on timeout ffmpeg is stopped and its partial jpeg dropped, and then the
+      // thumbnail and duration text stay unchanged.
+      using Process thumbnailProcess = Process.Start(new ProcessStartInfo(App.FFmpegOrigPathName, arguments)
       {
         UseShellExecute = false,
         CreateNoWindow = true
-      })?.WaitForExit(10000);
+      });
+      if (thumbnailProcess?.WaitForExit(10000) == false)
+      {
+        thumbnailProcess.Kill();
+        thumbnailProcess.WaitForExit();
+        File.Delete(PreviewFileName);
+      }
       if (File.Exists(PreviewFileName))
       {
         // Image and text controls belong to the UI thread.
@@ -150,7 +155,7 @@ namespace VideoConverter
     private void RegenerateFileInfoTask()
     {
       IsNoAudio = false;
-      Process process = Process.Start(new ProcessStartInfo(App.FFmpegOrigPathName, "-i \"" + fullPathName + "\"")
+      using Process process = Process.Start(new ProcessStartInfo(App.FFmpegOrigPathName, "-i \"" + fullPathName + "\"")
       {
         RedirectStandardError = true,
         RedirectStandardOutput = true,
@@ -225,7 +230,7 @@ namespace VideoConverter
 
     private TimeSpan GetFileLengthByDecode()
     {
-      Process process = Process.Start(new ProcessStartInfo(App.FFmpegOrigPathName, "-i \"" + fullPathName + "\" -f null -")
+      using Process process = Process.Start(new ProcessStartInfo(App.FFmpegOrigPathName, "-i \"" + fullPathName + "\" -f null -")
       {
         RedirectStandardError = true,
         RedirectStandardOutput = true,
@@ -263,7 +268,7 @@ namespace VideoConverter
     {
       base.OnMouseLeave(e);
       MyAnimations.AnimateOpacity(UpArrow, UpArrow.Opacity, 0.6, 200.0, 0.0);
-      MyAnimations.AnimateOpacity(DownArrow, UpArrow.Opacity, 0.6, 200.0, 0.0);
+      MyAnimations.AnimateOpacity(DownArrow, DownArrow.Opacity, 0.6, 200.0, 0.0);
       MyAnimations.AnimateOpacity(BtnClose, BtnClose.Opacity, 0.0, 200.0, 0.0);
     }
 

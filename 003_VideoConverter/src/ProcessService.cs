@@ -54,7 +54,8 @@ namespace VideoConverter
 				process.EnableRaisingEvents = true;
 
 				await FromEvent(
-					handler => { process.Exited += handler; },
+					// A program that ended before the handler was added has already raised Exited.
+					handler => { process.Exited += handler; if (process.HasExited) handler(process, EventArgs.Empty); },
 					handler => process.Exited -= handler,
 					cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 
@@ -110,7 +111,7 @@ namespace VideoConverter
 			registerEvent(Handler);
 			try
 			{
-				using (token.Register(() => tcs.SetCanceled()))
+				using (token.Register(() => tcs.TrySetCanceled()))
 				{
 					// We've registered both to get exit events from the process
 					// as well as requests for cancellation. Note that

@@ -181,8 +181,9 @@ namespace VideoConverter
 						AddCommandFile($"{forward}__1{ConcatTaskMark}", $"-v error -ss {beginOfCurrentFrag} -accurate_seek -i " + $"\"{finputFilePath}\" -c copy -t {restPartDuration} -y \"{temporary1}\"");
 
 						// Encoded with the same temporary parameters as the intermediates, so the
-						// concat demuxer can join both parts with -c copy.
-						AddCommandFile($"{forward}__2{ConcatTaskMark}", $"-v error -i \"{files[fileIndex + 1].FileName}\" {eacpArgs} " + $"{GetVideoFiltersString(config, wallTimeSec, trConfig)} " + $"-t {partialPartDuration} -y \"{temporary2}\"");
+						// concat demuxer can join both parts with -c copy. The next file starts
+						// where this tail ends, so its overlay time does too.
+						AddCommandFile($"{forward}__2{ConcatTaskMark}", $"-v error -i \"{files[fileIndex + 1].FileName}\" {eacpArgs} " + $"{GetVideoFiltersString(config, wallTimeSec + restPartDuration, trConfig)} " + $"-t {partialPartDuration} -y \"{temporary2}\"");
 						// The spliced file replaces the intermediate for the final cut below,
 						// which then starts at 0.
 						finputFilePath = GetTemporaryFileFullPath($"_temporary3.mp4");
