@@ -209,6 +209,8 @@ namespace VideoUploader
 
         private void UpdateFinishTimerElapsed(object sender, EventArgs eventArgs)
         {
+            // Stopped first: the message box below keeps the dispatcher running, and the timer with it.
+            _finishTimer.Stop();
             var finishText = "Загрузка завершена!";
             Log("Загрузка завершена");
             Log("---");
@@ -224,7 +226,6 @@ namespace VideoUploader
 
             // Финишируем таймер для обновления состояния папок
             UpdateFolderTimerElapsed(null, null);
-            _finishTimer.Stop();
         }
 
         /// <summary>

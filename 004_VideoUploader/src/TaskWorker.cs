@@ -347,7 +347,7 @@ namespace VideoUploader
                     // Single-part multipart body: opening boundary, part headers, blank line, raw
                     // bytes, then closing boundary with trailing "--".
                     writer.Write(Encoding.ASCII.GetBytes("--" + boundary + "\r\n"));
-                    writer.Write(Encoding.ASCII.GetBytes("Content-Disposition: form-data; name=\"file\"; filename=\"" + Path.GetFileName( fname ) + "\"\r\n"));
+                    writer.Write(Encoding.UTF8.GetBytes("Content-Disposition: form-data; name=\"file\"; filename=\"" + Path.GetFileName( fname ) + "\"\r\n"));
                     writer.Write(Encoding.ASCII.GetBytes("Content-Type: application/octet-stream\r\n\r\n"));
                     writer.Write(source);
                     writer.Write(Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n"));
@@ -463,6 +463,7 @@ namespace VideoUploader
                         // Formatted as "404 Not Found"; RunChecksum relies on the leading status
                         // number.
                         rcode = string.Format("{0} {1}", (int)resp.StatusCode, resp.StatusDescription);
+                        resp.Close();
                     }
                     else
                     {
