@@ -331,7 +331,7 @@ namespace VideoUploader
                 var req = (HttpWebRequest)WebRequest.Create( f.PrepareUploadRequest(url_upload, fname) );
 
                 // The "N" format gives 32 hex digits with no dashes, so the boundary cannot occur
-                // in the ASCII headers.
+                // in the part headers.
                 var boundary = string.Format("-------------{0:N}", System.Guid.NewGuid());
 
                 req.Method = "POST";
