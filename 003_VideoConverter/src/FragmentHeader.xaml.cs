@@ -259,18 +259,18 @@ namespace VideoConverter
 			}
 
 			var dt_start = config.date.Date + config.time;
-			var w = true;
+			var previewsSoFar = true;
 
 			foreach (var item in FragmentsList.Items.Cast<PreviewItem>())
 			{
-				if (w)
+				if (previewsSoFar)
 				{
 					if (item.HasPreview)
 					{
-						item.touch = dt_start;
+						item.CalculatedTimestamp = dt_start;
 						item.FragmentPosition = dt_start.ToString("yyyy-MM-dd HH:mm:ss");
 					}
-					w = item.HasPreview;
+					previewsSoFar = item.HasPreview;
 					dt_start += item.FileDuration;
 				}
 				else

@@ -2,12 +2,10 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 
 namespace VideoConverter
@@ -28,8 +26,6 @@ namespace VideoConverter
 
     private DateTime cTime;
 
-    public DateTime touch;
-
     public DateTime CalculatedTimestamp { get; set; }
     public TimeSpan FileDuration { get; private set; }
     public double FileStartSeconds { get; private set; }
@@ -48,7 +44,7 @@ namespace VideoConverter
         // thread.
         Dispatcher.Invoke(delegate
         {
-          return NoAudioIcon.Visibility = (value ? Visibility.Visible : Visibility.Hidden);
+          NoAudioIcon.Visibility = value ? Visibility.Visible : Visibility.Hidden;
         });
       }
     }
@@ -63,15 +59,15 @@ namespace VideoConverter
         VideoLength.Text = "...";
         // Bytes to MiB, e.g. 5242880 bytes shows "5.00 Мб". The setter throws if the file does not
         // exist.
-        double num = (double)new FileInfo(value).Length / 1048576.0;
-        FileSize.Text = string.Format("{0:F2} Мб", num);
+        double sizeMb = new FileInfo(value).Length / 1048576.0;
+        FileSize.Text = string.Format("{0:F2} Мб", sizeMb);
       }
     }
 
     public string FragmentPosition
     {
       get => FileCTime.Text;
-      set => FileCTime.Text = ((value != null) ? value : "");
+      set => FileCTime.Text = value ?? "";
     }
 
     public event DlgArrowClicked ArrowClicked;
@@ -122,12 +118,12 @@ namespace VideoConverter
       PreviewFileName = Path.Combine(App.PreviewPath, Path.GetRandomFileName() + ".jpg");
       // Seek point is half the duration, capped at 5 s; e.g. a 7.9 s clip gives 3 and a 60 s clip
       // gives 5. A clip under 2 s seeks to 0.
-      int num = (int)(FileDuration.TotalSeconds / 2.0);
-      if (num > 5)
+      int seekSeconds = (int)(FileDuration.TotalSeconds / 2.0);
+      if (seekSeconds > 5)
       {
-        num = 5;
+        seekSeconds = 5;
       }
-      string arguments = $"-y  -i \"{this.fullPathName}\" -f mjpeg -vframes 1 -ss {num} \"{PreviewFileName}\"";
+      string arguments = $"-y  -i \"{fullPathName}\" -f mjpeg -vframes 1 -ss {seekSeconds} \"{PreviewFileName}\"";
       // Waits at most 10 s; on timeout ffmpeg is stopped and its partial jpeg dropped, and then the
       // thumbnail and duration text stay unchanged.
       using Process thumbnailProcess = Process.Start(new ProcessStartInfo(App.FFmpegOrigPathName, arguments)
@@ -147,7 +143,7 @@ namespace VideoConverter
         Dispatcher.Invoke(delegate
         {
           LoadImageFromFile(PreviewFileName);
-          VideoLength.Text = $"{this.FileDuration:hh\\:mm\\:ss}";
+          VideoLength.Text = $"{FileDuration:hh\\:mm\\:ss}";
         });
       }
     }
@@ -166,54 +162,53 @@ namespace VideoConverter
       {
         // ffmpeg writes the "-i" report to stderr. Stderr is read to the end before stdout, so the
         // process must finish writing stderr before stdout is drained.
-        string[] array = (process.StandardError.ReadToEnd() + process.StandardOutput.ReadToEnd()).Split('\n');
-        bool flag = false;
-        string[] array2 = array;
-        for (int i = 0; i < array2.Length; i++)
+        string[] lines = (process.StandardError.ReadToEnd() + process.StandardOutput.ReadToEnd()).Split('\n');
+        bool hasAudioStream = false;
+        for (int i = 0; i < lines.Length; i++)
         {
-          string text = array2[i].Trim();
-          // These markers set IsNoAudio even when an audio stream is listed; the flag check below
+          string line = lines[i].Trim();
+          // These markers set IsNoAudio even when an audio stream is listed; the stream check below
           // can only set it to true, never clear it.
-          if (text.Contains("unspecified sample format") || text.Contains("pcm_alaw"))
+          if (line.Contains("unspecified sample format") || line.Contains("pcm_alaw"))
           {
             IsNoAudio = true;
           }
-          if (text.Contains("Stream #") && text.Contains("Audio"))
+          if (line.Contains("Stream #") && line.Contains("Audio"))
           {
-            flag = true;
+            hasAudioStream = true;
           }
-          if (text.StartsWith("Duration:"))
+          if (line.StartsWith("Duration:"))
           {
-            string[] array3 = text.Split(' ');
-            for (int j = 0; j < array3.Length; j++)
+            string[] tokens = line.Split(' ');
+            for (int j = 0; j < tokens.Length; j++)
             {
-              string text2 = array3[j].ToLower();
-              if (text2.StartsWith("duration"))
+              string token = tokens[j].ToLower();
+              if (token.StartsWith("duration"))
               {
                 // Token after "Duration:" is read at j + 1 and j is then advanced past it; a line
                 // ending right after the keyword would index past the array and throw.
-                string text3 = array3[j + 1].Trim(',');
+                string durationText = tokens[j + 1].Trim(',');
                 // ffmpeg reports "N/A" when the container carries no duration; the whole file is
                 // then decoded to measure it, which can take as long as a full pass over the file.
-                this.FileDuration = (text3.ToLower().Contains("n/a") ? GetFileLengthByDecode() : TimeSpan.Parse(array3[j + 1].Trim(','), CultureInfo.InvariantCulture));
+                FileDuration = durationText.ToLower().Contains("n/a") ? GetFileLengthByDecode() : TimeSpan.Parse(durationText, CultureInfo.InvariantCulture);
                 j++;
               }
-              else if (text2.StartsWith("start"))
+              else if (token.StartsWith("start"))
               {
-                this.FileStartSeconds = double.Parse(array3[j + 1].Trim(','), CultureInfo.InvariantCulture);
+                FileStartSeconds = double.Parse(tokens[j + 1].Trim(','), CultureInfo.InvariantCulture);
                 j++;
               }
               else
               {
-                if (!text2.StartsWith("bitrate"))
+                if (!token.StartsWith("bitrate"))
                 {
                   continue;
                 }
-                this.FileBitrate = 0.0;
-                string text4 = array3[j + 1].Trim(',');
-                if (!text4.ToLower().Contains("n/a"))
+                FileBitrate = 0.0;
+                string bitrateText = tokens[j + 1].Trim(',');
+                if (!bitrateText.ToLower().Contains("n/a"))
                 {
-                  this.FileBitrate = double.Parse(text4, CultureInfo.InvariantCulture);
+                  FileBitrate = double.Parse(bitrateText, CultureInfo.InvariantCulture);
                 }
                 j++;
               }
@@ -221,7 +216,7 @@ namespace VideoConverter
           }
         }
         // No "Stream #... Audio" line at all means the file has no audio track.
-        if (!flag)
+        if (!hasAudioStream)
         {
           IsNoAudio = true;
         }
@@ -239,15 +234,15 @@ namespace VideoConverter
       });
       if (process != null)
       {
-        string[] array = (process.StandardError.ReadToEnd() + process.StandardOutput.ReadToEnd()).Split('\n');
-        foreach (string text in array)
+        string[] lines = (process.StandardError.ReadToEnd() + process.StandardOutput.ReadToEnd()).Split('\n');
+        foreach (string line in lines)
         {
-          string text2 = text.ToLower();
-          if (text2.Contains("frame=") && text2.Contains("fps=") && text2.Contains("lsize=") && text2.Contains("time="))
+          string lowerLine = line.ToLower();
+          if (lowerLine.Contains("frame=") && lowerLine.Contains("fps=") && lowerLine.Contains("lsize=") && lowerLine.Contains("time="))
           {
             // Takes the 11 characters after "time=", which fits the hh:mm:ss.cc form; the first
             // line with all four progress keys wins.
-            return TimeSpan.Parse(text2.Substring(text2.IndexOf("time=", StringComparison.InvariantCulture) + 5, 11).Trim(), CultureInfo.InvariantCulture);
+            return TimeSpan.Parse(lowerLine.Substring(lowerLine.IndexOf("time=", StringComparison.InvariantCulture) + 5, 11).Trim(), CultureInfo.InvariantCulture);
           }
         }
       }
@@ -258,18 +253,17 @@ namespace VideoConverter
     protected override void OnMouseEnter(MouseEventArgs e)
     {
       base.OnMouseEnter(e);
-      // The constant 200.0 is the same value as AnimationTimeMs.
-      MyAnimations.AnimateOpacity(UpArrow, UpArrow.Opacity, 1.0, 200.0, 0.0);
-      MyAnimations.AnimateOpacity(DownArrow, DownArrow.Opacity, 1.0, 200.0, 0.0);
-      MyAnimations.AnimateOpacity(BtnClose, BtnClose.Opacity, 1.0, 200.0, 0.0);
+      MyAnimations.AnimateOpacity(UpArrow, UpArrow.Opacity, 1.0, AnimationTimeMs, 0.0);
+      MyAnimations.AnimateOpacity(DownArrow, DownArrow.Opacity, 1.0, AnimationTimeMs, 0.0);
+      MyAnimations.AnimateOpacity(BtnClose, BtnClose.Opacity, 1.0, AnimationTimeMs, 0.0);
     }
 
     protected override void OnMouseLeave(MouseEventArgs e)
     {
       base.OnMouseLeave(e);
-      MyAnimations.AnimateOpacity(UpArrow, UpArrow.Opacity, 0.6, 200.0, 0.0);
-      MyAnimations.AnimateOpacity(DownArrow, DownArrow.Opacity, 0.6, 200.0, 0.0);
-      MyAnimations.AnimateOpacity(BtnClose, BtnClose.Opacity, 0.0, 200.0, 0.0);
+      MyAnimations.AnimateOpacity(UpArrow, UpArrow.Opacity, 0.6, AnimationTimeMs, 0.0);
+      MyAnimations.AnimateOpacity(DownArrow, DownArrow.Opacity, 0.6, AnimationTimeMs, 0.0);
+      MyAnimations.AnimateOpacity(BtnClose, BtnClose.Opacity, 0.0, AnimationTimeMs, 0.0);
     }
 
     private void UpArrowGrid_OnMouseDown(object sender, MouseButtonEventArgs e)
