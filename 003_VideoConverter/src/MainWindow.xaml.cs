@@ -50,16 +50,14 @@ namespace VideoConverter
 
 		public MainWindow()
 		{
+			// A missing or non-numeric setting leaves the scale null.
+			if (!int.TryParse(ConfigCorewrap._CfgGet("ScaleHorizontalToPixels", ""), out var parsedScaleHorizontalToPixels))
 			{
-				// A missing or non-numeric setting leaves the scale null.
-				if (!int.TryParse(ConfigCorewrap._CfgGet("ScaleHorizontalToPixels", ""), out var parsedScaleHorizontalToPixels))
-				{
-					_scaleHorizontalToPixels = null;
-				}
-				else
-				{
-					_scaleHorizontalToPixels = parsedScaleHorizontalToPixels;
-				}
+				_scaleHorizontalToPixels = null;
+			}
+			else
+			{
+				_scaleHorizontalToPixels = parsedScaleHorizontalToPixels;
 			}
 			textOverlayOffsetPixels = 7;
 			_validFileExtensions = new[] { "mp4", "ts", "avi", "wmv", "mts", "mov", "dav" };
@@ -211,11 +209,11 @@ namespace VideoConverter
 				// avoid reloading.
 				TimeZoneBox.Tag = "extended";
 
-				var MoscowTz = new TimeSpan(3, 0, 0);
+				var moscowOffset = new TimeSpan(MoscowTimeZone, 0, 0);
 
 				var systemTzInfo =
 					from x in TimeZoneInfo.GetSystemTimeZones()
-					select (x.BaseUtcOffset - MoscowTz);
+					select (x.BaseUtcOffset - moscowOffset);
 
 				foreach (var timeit in systemTzInfo.Distinct())
 				{
@@ -451,8 +449,6 @@ namespace VideoConverter
 
 		private async Task ConvertUsingScriptsAsync(CancellationToken token)
 		{
-			const double longRunningTaskWeight = 0.9;
-
 			try
 			{
 				EnterConvertingState();
@@ -479,8 +475,8 @@ namespace VideoConverter
 					var longRunningTasksProgress = totalLongRunningTasksCount == 0 ? 1 : (double)processedLongRunningTasksCount / totalLongRunningTasksCount;
 					var spifTasksProgress = totalSpifTasksCount == 0 ? 1 : (double)processedSpifTasksCount / totalSpifTasksCount;
 					ConversionProgressBar.Value
-						= longRunningTaskWeight * longRunningTasksProgress +
-							(1 - longRunningTaskWeight) * spifTasksProgress;
+						= LongRunningTaskWeight * longRunningTasksProgress +
+							(1 - LongRunningTaskWeight) * spifTasksProgress;
 
 					if (currentTask.LongRunning)
 					{
@@ -686,7 +682,7 @@ namespace VideoConverter
 		/// </summary>
 		private int GuessTimezone()
 		{
-			const int zeroOffset = 180;
+			const int zeroOffset = MoscowTimeZone * 60;
 			return (int)(TimeZoneInfo.Local.BaseUtcOffset.TotalMinutes - zeroOffset);
 		}
 
@@ -948,14 +944,14 @@ namespace VideoConverter
 			if (RegionCombo == null) return;
 			if (Equals(sender, RegionCombo))
 			{
-				var regionIndex = (ComboBoxItem)RegionCombo.SelectedItem;
-				if (regionIndex?.Tag == null)
+				var regionItem = (ComboBoxItem)RegionCombo.SelectedItem;
+				if (regionItem?.Tag == null)
 				{
 					return;
 				}
 
-				var regionMagicNumber = (int)regionIndex.Tag;
-				switch (regionMagicNumber)
+				var region = (int)regionItem.Tag;
+				switch (region)
 				{
 					// Region 90 uses the extended timezone list, and every other region uses the
 					// short one. Each reload resets the selection to the guessed zone.
@@ -1118,7 +1114,7 @@ namespace VideoConverter
 			}
 
 			FragmentHeader? header = null;
-			FragmentHeader? ass = null;
+			FragmentHeader? targetHeader = null;
 
 			foreach (FragmentHeader item in ListOfFiles.Items.Cast<FragmentHeader>())
 			{
@@ -1135,12 +1131,12 @@ namespace VideoConverter
 			{
 				if (item.FullId == c.GetId())
 				{
-					ass = item;
+					targetHeader = item;
 					break;
 				}
 			}
 
-			if (ass == null)
+			if (targetHeader == null)
 			{
 				// A header whose fragments are all selected is relabelled in place. The default
 				// header never is, so it keeps its title.
@@ -1150,20 +1146,20 @@ namespace VideoConverter
 					return;
 				}
 
-				ass = new(c.GetGid());
-				ass.config.Setup(c);
-				ass.SelChanged += FragmentHeaderSelectionChanged;
-				ass.OnItemRemoved += FragmentRemovedByUser;
-				ass.OnContextMenu += OnContextMenu;
-				ListOfFiles.Items.Add(ass);
+				targetHeader = new(c.GetGid());
+				targetHeader.config.Setup(c);
+				targetHeader.SelChanged += FragmentHeaderSelectionChanged;
+				targetHeader.OnItemRemoved += FragmentRemovedByUser;
+				targetHeader.OnContextMenu += OnContextMenu;
+				ListOfFiles.Items.Add(targetHeader);
 			}
 
-			if (header == ass)
+			if (header == targetHeader)
 			{
 				return;
 			}
 
-			header.MoveSelected(ass);
+			header.MoveSelected(targetHeader);
 
 			// Headers emptied by the move are dropped from the list.
 			foreach (FragmentHeader item in ListOfFiles.Items.Cast<FragmentHeader>().ToArray())

@@ -114,20 +114,20 @@ namespace VideoConverter
 				var f = files[fileIndex];
 				var inputFilePath = f.FileName;
 				var ignoreAudio = f.IsNoAudio || trConfig.IgnoreAudio;
-				var eacpArgs = GetVideoAndAudioTempParameters(ignoreAudio);
+				var tempCodecArgs = GetVideoAndAudioTempParameters(ignoreAudio);
 				// The int cast drops fractional seconds. Example: partDuration 600 and a 1500 s
 				// file with nothing taken give whole segments at 0 and 600 and a 300 s tail at
 				// 1200. The next file then gives its first 300 s to the splice and is transcoded
 				// from 300 s on.
 				var rawInputWholeDuration = (int) f.FileDuration.TotalSeconds;
 				var inputFileDuration = rawInputWholeDuration - partialPartDuration;
-				var finputFilePath = GetTemporaryFileFullPath($"_temp_{position}_{fileIndex}.mp4");
+				var intermediateFilePath = GetTemporaryFileFullPath($"_temp_{position}_{fileIndex}.mp4");
 
 				// Транскодируем фрагмент входного видео во временный файл единого формата с наложением подписей
-				var cm = $"-v error -ss {partialPartDuration} -accurate_seek -i \"{inputFilePath}\" " + $"{eacpArgs} {GetVideoFiltersString(config, wallTimeSec, trConfig)} " + $"-t {inputFileDuration} -y \"{finputFilePath}\"";
+				var transcodeCommand = $"-v error -ss {partialPartDuration} -accurate_seek -i \"{inputFilePath}\" " + $"{tempCodecArgs} {GetVideoFiltersString(config, wallTimeSec, trConfig)} " + $"-t {inputFileDuration} -y \"{intermediateFilePath}\"";
 				// The "lr" ending marks this task as long-running.
-				AddCommandFile($"{position}.__{fileIndex}_{LongRunningTaskMark}", cm);
-				AddCommandFile($"{position}.x{fileIndex}", $"del \"{finputFilePath}\" >nul 2>nul");
+				AddCommandFile($"{position}.__{fileIndex}_{LongRunningTaskMark}", transcodeCommand);
+				AddCommandFile($"{position}.x{fileIndex}", $"del \"{intermediateFilePath}\" >nul 2>nul");
 
 				int beginOfCurrentFrag = 0;
 				int restPartDuration = 0;
@@ -144,7 +144,7 @@ namespace VideoConverter
 					// D10 zero-pads the start second, so names have equal length and sort by time
 					// as text. -pts_offset makes each segment's timestamps begin at that Unix
 					// second.
-					AddCommandFile($"{position}.{unixStartTimeSec:D10}_1", $"-v error -ss {beginOfCurrentFrag} " + $"-accurate_seek -i \"{finputFilePath}\"" + $"{extraParams} -pts_offset {unixStartTimeSec} " + $"-t {partDuration} -y \"{outputPath}\\{unixStartTimeSec:D10}.spif\"");
+					AddCommandFile($"{position}.{unixStartTimeSec:D10}_1", $"-v error -ss {beginOfCurrentFrag} " + $"-accurate_seek -i \"{intermediateFilePath}\"" + $"{extraParams} -pts_offset {unixStartTimeSec} " + $"-t {partDuration} -y \"{outputPath}\\{unixStartTimeSec:D10}.spif\"");
 					unixStartTimeSec += partDuration;
 					wallTimeSec += partDuration;
 					beginOfCurrentFrag += partDuration;
@@ -164,35 +164,35 @@ namespace VideoConverter
 						// Добавляем части из следующих входных видеофайлов
 						// Заранее вычисляем левый сдвиг для файлов будущих входных видеофайлов
 						partialPartDuration = partDuration - restPartDuration;
-						var temporary1 = GetTemporaryFileFullPath($"_temporary1.mp4");
-						var temporary2 = GetTemporaryFileFullPath($"_temporary2.mp4");
-						var tt4 = forward + "_concat.txt"; // формируем файл со списком входных файлов для ffmpeg только что созданного сегмента
-						var tt4Full = GetTemporaryFileFullPath(tt4);
+						var temporary1 = GetTemporaryFileFullPath("_temporary1.mp4");
+						var temporary2 = GetTemporaryFileFullPath("_temporary2.mp4");
+						var concatListName = forward + "_concat.txt"; // формируем файл со списком входных файлов для ffmpeg только что созданного сегмента
+						var concatListPath = GetTemporaryFileFullPath(concatListName);
 						// Stored without .cmd because it is the input list for the concat demuxer,
 						// not a command.
-						allTasks.Add(tt4, GenerateConcatFileContent(temporary1, temporary2));
+						allTasks.Add(concatListName, GenerateConcatFileContent(temporary1, temporary2));
 
 						// Трансэцнодируем фрагмент-хвостик входного видео в первый временный файл с определённой скоростью плавающего кадра и прочим
 						// См. https://superuser.com/questions/1056287/ffmpeg-concat-2-mp4-files
-						eacpArgs = GetVideoAndAudioTempParameters(files[fileIndex + 1].IsNoAudio || trConfig.IgnoreAudio);
+						tempCodecArgs = GetVideoAndAudioTempParameters(files[fileIndex + 1].IsNoAudio || trConfig.IgnoreAudio);
 						// Stream copy of the tail. The intermediate has a keyframe every 15
 						// frames, one per second at 15 fps, so whole-second cut points fall on a
 						// keyframe.
-						AddCommandFile($"{forward}__1{ConcatTaskMark}", $"-v error -ss {beginOfCurrentFrag} -accurate_seek -i " + $"\"{finputFilePath}\" -c copy -t {restPartDuration} -y \"{temporary1}\"");
+						AddCommandFile($"{forward}__1{ConcatTaskMark}", $"-v error -ss {beginOfCurrentFrag} -accurate_seek -i " + $"\"{intermediateFilePath}\" -c copy -t {restPartDuration} -y \"{temporary1}\"");
 
 						// Encoded with the same temporary parameters as the intermediates, so the
 						// concat demuxer can join both parts with -c copy. The next file starts
 						// where this tail ends, so its overlay time does too.
-						AddCommandFile($"{forward}__2{ConcatTaskMark}", $"-v error -i \"{files[fileIndex + 1].FileName}\" {eacpArgs} " + $"{GetVideoFiltersString(config, wallTimeSec + restPartDuration, trConfig)} " + $"-t {partialPartDuration} -y \"{temporary2}\"");
+						AddCommandFile($"{forward}__2{ConcatTaskMark}", $"-v error -i \"{files[fileIndex + 1].FileName}\" {tempCodecArgs} " + $"{GetVideoFiltersString(config, wallTimeSec + restPartDuration, trConfig)} " + $"-t {partialPartDuration} -y \"{temporary2}\"");
 						// The spliced file replaces the intermediate for the final cut below,
 						// which then starts at 0.
-						finputFilePath = GetTemporaryFileFullPath($"_temporary3.mp4");
+						intermediateFilePath = GetTemporaryFileFullPath("_temporary3.mp4");
 						beginOfCurrentFrag = 0; // склеенный фрагмент кодируется с начала
-						AddCommandFile($"{forward}__3{ConcatTaskMark}", $"-v error -f concat -safe 0 -i \"{tt4Full}\" -c copy -t {partDuration} -y \"{finputFilePath}\"");
-						AddCommandFile($"{forward}_del", $"del \"{temporary1}\" \"{temporary2}\" \"{finputFilePath}\" \"{tt4Full}\" >nul 2>nul");
+						AddCommandFile($"{forward}__3{ConcatTaskMark}", $"-v error -f concat -safe 0 -i \"{concatListPath}\" -c copy -t {partDuration} -y \"{intermediateFilePath}\"");
+						AddCommandFile($"{forward}_del", $"del \"{temporary1}\" \"{temporary2}\" \"{intermediateFilePath}\" \"{concatListPath}\" >nul 2>nul");
 					}
 					var extraParams = GetVideoAndAudioConversionParameters(trConfig.VideoBitrate, ignoreAudio);
-					AddCommandFile($"{forward}_1", $"-v error -ss {beginOfCurrentFrag} -accurate_seek -i \"{finputFilePath}\" " + $"{extraParams} -pts_offset {unixStartTimeSec} " + $"-t {partDuration} -y \"{outputPath}\\{unixStartTimeSec:D10}.spif\"");
+					AddCommandFile($"{forward}_1", $"-v error -ss {beginOfCurrentFrag} -accurate_seek -i \"{intermediateFilePath}\" " + $"{extraParams} -pts_offset {unixStartTimeSec} " + $"-t {partDuration} -y \"{outputPath}\\{unixStartTimeSec:D10}.spif\"");
 					unixStartTimeSec += partDuration;
 					wallTimeSec += partDuration;
 				}
@@ -269,14 +269,14 @@ namespace VideoConverter
 		{
 			var span = new DateTime(1970, 1, 1);
 			// DateTime.Kind is ignored: the value is read as if it were UTC.
-			return ((TimeSpan) (datetime - span)).TotalMilliseconds / 1000d;
+			return (datetime - span).TotalMilliseconds / 1000d;
 		}
 
 		private static string GetLocationOverlayText(ItemConfig config, string regionIndex)
 		{
 			var ppe = config.ppe.PadLeft(4, '0');
 			var auditory = config.auditory.PadLeft(4, '0');
-			var camera = $"{(int)config.camera + 1}".PadLeft(2, '0');
+			var camera = $"{config.camera + 1}".PadLeft(2, '0');
 
 			// Example: region "5", ppe "12", auditory "3" and camera 0 give "P05 K0012 A0003 H01".
 			// A null region prints "н/д".
