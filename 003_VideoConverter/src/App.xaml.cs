@@ -8,7 +8,7 @@ using System.Windows;
 
 namespace VideoConverter
 {
-    public partial class  App 
+    public partial class App
     {
         private const int SwRestore = 9;
         private const string AppId = "c345356f-527d-af2a-8db2-62fa1fe163ce";
@@ -58,7 +58,7 @@ namespace VideoConverter
             try
             {
                 var runningProcesses = Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName);
-		        
+
                 if (runningProcesses.Length <= 0)
                 {
                     return;
@@ -84,17 +84,16 @@ namespace VideoConverter
                 }
 
                 SetForegroundWindow(processHWnd);
-
-                }
+            }
             catch (Exception)
             {
                 // ignored
             }
             finally
             {
-                  // A second instance always exits with code 1, even if activating the first one
-                  // failed.
-                  Shutdown(1);
+                // A second instance always exits with code 1, even if activating the first one
+                // failed.
+                Shutdown(1);
             }
         }
     }
