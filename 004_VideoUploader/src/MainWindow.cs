@@ -348,8 +348,8 @@ namespace VideoUploader
                 var folderName = control.Info.FullPath;
                 var filesUploaded = _taskWorker.GetTaskFilesUploaded(folderName);
                 string error;
-                var actionSate = _taskWorker.GetTaskStatus(folderName, out error);
-                switch (actionSate)
+                var actionState = _taskWorker.GetTaskStatus(folderName, out error);
+                switch (actionState)
                 {
                     case ActionTypes.None:
                     case ActionTypes.Idle:

@@ -10,7 +10,6 @@ using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
-using static System.Net.Mime.MediaTypeNames;
 namespace VideoUploader
 {
     /// <summary>
@@ -20,8 +19,9 @@ namespace VideoUploader
     /// </summary>
     internal class TaskWorker : NetlibThread
     {
-        private readonly object _statusLock = new object(); // lock de modo que el estado obtenido coincida con el anterior que lo solicite
-                                                            // al colocar la barrera en esta clase, eliminamos ese requisito en las funciones del cliente
+        // Every status read and write takes this lock, so a reader always sees a whole update and
+        // the callers need no lock of their own.
+        private readonly object _statusLock = new object();
         private Dictionary<string, FolderState> folders = new Dictionary<string, FolderState>();
 
         public static int MaxErrorsPerTaskDirectory = 3;
@@ -274,18 +274,18 @@ namespace VideoUploader
             Log(String.Format("Init: ret={0} body={1}", ret, body));
             // Parsed before ret is checked so that a server-supplied message in f.message can
             // become the exception text.
-            var error = f.ParseInit(body);
+            var initResult = f.ParseInit(body);
             if (!ret)
             {
                 throw new Exception(f.message != "" ? f.message : rcode);
             }
 
-            if (!error.HasValue)
+            if (!initResult.HasValue)
             {
                 throw new Exception("Ошибка авторизации: некорректный ответ сервера");
             }
 
-            return (bool)error;
+            return initResult.Value;
         }
 
         private bool RunChecksum(string fname, FolderState f, out bool match)
@@ -362,8 +362,6 @@ namespace VideoUploader
             }
             catch (WebException e)
             {
-                var response = (HttpWebResponse)e.Response;
-
                 Log(string.Format("{0}", e));
             }
             return false;
@@ -408,13 +406,13 @@ namespace VideoUploader
         {
             body = rcode = string.Empty;
             int tryCnt = 0;
-            int ERetry = ConfigCorewrap._CfgGetInt("Retry");
-            int Timeout = ConfigCorewrap._CfgGetInt("Timeout");
-            int RetryTimeout = ConfigCorewrap._CfgGetInt("RetryTimeout");
+            int retryCount = ConfigCorewrap._CfgGetInt("Retry");
+            int timeoutSeconds = ConfigCorewrap._CfgGetInt("Timeout");
+            int retryTimeoutSeconds = ConfigCorewrap._CfgGetInt("RetryTimeout");
             // The config values are in seconds: Timeout 30 gives 30000 ms per attempt.
-            req.Timeout = Timeout * 1000;
+            req.Timeout = timeoutSeconds * 1000;
             bool serverProcessedRequest = false;
-            while (tryCnt != ERetry)
+            while (tryCnt != retryCount)
             { 
                 try
                 {
@@ -486,7 +484,7 @@ namespace VideoUploader
                     // did not process.
                     if (!serverProcessedRequest)
                     {
-                        Thread.Sleep(RetryTimeout * 1000);
+                        Thread.Sleep(retryTimeoutSeconds * 1000);
                     }
                 }
             }

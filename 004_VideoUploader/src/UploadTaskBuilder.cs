@@ -1,12 +1,9 @@
 using LoggerLib;
-using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text.RegularExpressions;
-using System.Windows.Documents;
 
 namespace VideoUploader
 {
@@ -27,13 +24,13 @@ namespace VideoUploader
             string recordingDir = Path.GetFileName( pathName );
             // The pattern is anchored only at the start, and the dot accepts any character, so
             // both "UTC+03" and "UTC-05" match.
-            return recordingDir != null && Regex.IsMatch( recordingDir , @"^\d\d\d\d-\d\d-\d\d-\d\d-\d\d-UTC.\d\d" );
+            return recordingDir != null && Regex.IsMatch( recordingDir , FolderInfo.DateDirectoryConvPattern );
         }
 
         private static bool IsVideoDirectory(string pathName)
         {
             string videoDir = Path.GetFileName( pathName );
-            return videoDir != null && Regex.IsMatch( videoDir , @"^P\d\d-K\d\d\d\d-A\d\d\d\d-H\d\d$" ) ;
+            return videoDir != null && Regex.IsMatch( videoDir , FolderInfo.VideoDirectoryPattern ) ;
         }
 
         /// <summary>
@@ -89,7 +86,7 @@ namespace VideoUploader
             if (IsDateDirectory(startPath))
             {
                 string videoFolder = Path.GetDirectoryName(startPath);
-                if (videoFolder != null && IsVideoDirectory(videoFolder) && Directory.EnumerateFiles(startPath, "??????????.spif").Any())
+                if (videoFolder != null && IsVideoDirectory(videoFolder) && Directory.EnumerateFiles(startPath, FolderInfo.SpifFileMask).Any())
                 {
                     FolderInfo folderInfo = new FolderInfo();
                     // Parse is not guarded here, so an exception from it reaches the caller,
@@ -108,9 +105,9 @@ namespace VideoUploader
             // The wildcard mask is looser than the regex, so names are checked again here.
             foreach (var folder in folders.Where(IsVideoDirectory).ToList())
             {
-                foreach (string recordingFolder in Directory.EnumerateDirectories(folder, "????-??-??-??-??-UTC???"))
+                foreach (string recordingFolder in Directory.EnumerateDirectories(folder, FolderInfo.DateDirectoryMask))
                 {
-                    if (Directory.EnumerateFiles(recordingFolder, "??????????.spif").Any())
+                    if (Directory.EnumerateFiles(recordingFolder, FolderInfo.SpifFileMask).Any())
                     {
 
                         try {

@@ -1,5 +1,3 @@
-using VideoUploader;
-
 using System;
 using System.Net;
 
