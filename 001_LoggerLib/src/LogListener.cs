@@ -223,10 +223,10 @@ namespace LoggerLib
                             // If the process still exists it is taken as hung; GetProcessById
                             // throws ArgumentException when no such process is running, which is
                             // reported as a crash.
-                            Process.GetProcessById(pair.Value.Item2);
-                                
-                                $"Process {processId} is not responding ........................"._LogRaw();
-                                OnModuleHang?.Invoke(processId);
+                            Process.GetProcessById(processId);
+
+                            $"Process {processId} is not responding ........................"._LogRaw();
+                            OnModuleHang?.Invoke(processId);
                         }
                         catch (ArgumentException)
                         {

@@ -328,17 +328,17 @@ namespace Netlib2
         {
             DateTime now = DateTime.Now;
 
-            List<AsyncSendQueueItem> bad = new List<AsyncSendQueueItem>();
+            List<AsyncSendQueueItem> expired = new List<AsyncSendQueueItem>();
             for (Int32 i = 0; i < _asyncSendQueue.Count; i++)
             {
                 AsyncSendQueueItem item = _asyncSendQueue.GetAt(i);
                 if (now - item.CreateTimestamp >= TimeSpan.FromMilliseconds(AsyncSendTimeoutMs))
                 {
-                    bad.Add(item);
+                    expired.Add(item);
                 }
             }
 
-            foreach (AsyncSendQueueItem item in bad)
+            foreach (AsyncSendQueueItem item in expired)
             {
                 _asyncSendQueue.Remove(item);
                 if (!item.DisableDispose)
@@ -348,17 +348,17 @@ namespace Netlib2
             }
 
 
-            List<AsyncSendQueueItem> bad2 = new List<AsyncSendQueueItem>();
+            List<AsyncSendQueueItem> expiredRaw = new List<AsyncSendQueueItem>();
             for (Int32 i = 0; i < _asyncRawSendQueue.Count; i++)
             {
                 AsyncSendQueueItem item = _asyncRawSendQueue.GetAt(i);
                 if (now - item.CreateTimestamp >= TimeSpan.FromMilliseconds(AsyncSendTimeoutMs))
                 {
-                    bad2.Add(item);
+                    expiredRaw.Add(item);
                 }
             }
 
-            foreach (AsyncSendQueueItem item in bad2)
+            foreach (AsyncSendQueueItem item in expiredRaw)
             {
                 _asyncRawSendQueue.Remove(item);
             }

@@ -8,14 +8,14 @@ namespace Netlib2
 
         public DelegateOnLogLine OnLogLine;
 
-        private static readonly object StoneLock = new object();
+        private static readonly object InstanceLock = new object();
         private static NetlibLogwrapper _netlibLogwrapper;
 
         public static NetlibLogwrapper Instance()
         {
             if (_netlibLogwrapper == null)
             {
-                lock (StoneLock)
+                lock (InstanceLock)
                 {
                     if (_netlibLogwrapper == null)
                     {
